@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Lock;
+using static Google.Hpe.Utils.Lock;
 
 namespace Google.Play.Games.Observables
 {

@@ -1,5 +1,5 @@
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Lock;
+using static Google.Hpe.Utils.Lock;
 using Google.Play.Games.Logging;
 using Google.Protobuf;
 

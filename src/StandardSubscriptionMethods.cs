@@ -2,7 +2,7 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Lock;
+using static Google.Hpe.Utils.Lock;
 using Google.Hpe.Utils.Timing;
 
 namespace Google.Play.Games.Observables

@@ -1,5 +1,5 @@
-using Google.Draroro.Utils;
-using Google.Draroro.Utils.Timing;
+using Google.Hpe.Utils;
+using Google.Hpe.Utils.Timing;
 namespace Google.Play.Games.Observables
 {
     /// <summary>

@@ -2,8 +2,8 @@ using System;
 using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using Google.Draroro.Utils;
-using static Google.Draroro.Utils.Lock;
+using Google.Hpe.Utils;
+using static Google.Hpe.Utils.Lock;
 
 namespace Google.Play.Games.Observables {
   /// <summary>

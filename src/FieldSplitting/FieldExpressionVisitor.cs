@@ -4,7 +4,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 
-using Google.Draroro.Utils;
+using Google.Hpe.Utils;
 using Google.Play.Games.ProtobufUtils;
 using Google.Protobuf.Collections;
 
