@@ -189,7 +189,7 @@ namespace Google.Play.Games.Observables.FieldSplitting
                 fieldSplit.AddTo(mutatedState);
             }
 
-            _owner.CommitLocked(mutatedState, originalCallerInfo, mutationCausedByChildren: false);
+            _owner.CommitLocked(mutatedState, originalCallerInfo, startPublishing: false);
         }
 
         /// <summary>
@@ -243,7 +243,7 @@ namespace Google.Play.Games.Observables.FieldSplitting
                         // With no children left, the unsplit portion is exactly the new overall
                         // state, and it is committed without a clone.
                         _owner.CommitLocked(
-                            _currentStateUnsplitPortion, originalCallerInfo, mutationCausedByChildren: false);
+                            _currentStateUnsplitPortion, originalCallerInfo, startPublishing: false);
                     }
                     else
                     {
