@@ -5,10 +5,10 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
-using Google.Draroro.Utils;
-using Google.Draroro.Utils.Timing;
+using Google.Hpe.Utils;
+using Google.Hpe.Utils.Timing;
 using Google.Play.Games.Logging;
-using Lock = Google.Draroro.Utils.Lock;
+using Lock = Google.Hpe.Utils.Lock;
 namespace Google.Play.Games.Observables
 {
     /// <summary>
@@ -123,12 +123,12 @@ namespace Google.Play.Games.Observables
             async Task RunObservableImpl()
             {
                 var isInitialState = true;
-                var observableEnumerable = new AsyncStateChangeEnumerable<T>(
-                    observable, cancellationToken, state => state);
-                var enumerator = observableEnumerable.GetAsyncEnumerator(cancellationToken);
+                var observableEnumerable = observable.LatestChangesOfAsync(
+                    state => state, cancellationToken, debounceTime: _debounceTime, asyncTimer: _asyncTimer);
+                var enumerator = observableEnumerable.ConfigureAwait(false).GetAsyncEnumerator();
                 try
                 {
-                    while (await enumerator.MoveNextAsync().ConfigureAwait(false))
+                    while (await enumerator.MoveNextAsync())
                     {
                         var currentValue = enumerator.Current;
                         // The first value is the state present at subscription. It is persisted
@@ -162,7 +162,7 @@ namespace Google.Play.Games.Observables
                 {
                     // Runs on every exit, including cancellation and a failed persist, so the
                     // subscription is always released.
-                    await enumerator.DisposeAsync().ConfigureAwait(false);
+                    await enumerator.DisposeAsync();
                     var finishedTask = persistTaskBox[0];
                     if (finishedTask != null)
                     {
