@@ -92,10 +92,25 @@ namespace Google.Play.Games.Observables
         {
         }
 
+        /// <summary>
+        /// Runs when a subscription is about to join, before SyncRoot is taken.
+        /// </summary>
+        private protected virtual void OnSubscribing()
+        {
+        }
+
+        /// <summary>
+        /// Runs when a subscription is about to leave, before SyncRoot is taken.
+        /// </summary>
+        private protected virtual void OnUnsubscribing()
+        {
+        }
+
         Task<bool> IAsyncObservableTestInterface<T>.WaitUntilIdleAsync() => _testHelper.WaitUntilIdleAsync(Log);
 
         Lock IAsyncObservable<T>.AddSubscriptionAndLockSelf(ISubscriptionObservableView<T> subscription)
         {
+            OnSubscribing();
             var @lock = Lock.On(SyncRoot, subscription.SubscriptionInfo);
             if (_subscriptions.Count == 0)
                 OnActiveLocked();
@@ -105,6 +120,7 @@ namespace Google.Play.Games.Observables
 
         Lock IAsyncObservable<T>.RemoveSubscriptionAndLockSelf(ISubscriptionObservableView<T> subscription)
         {
+            OnUnsubscribing();
             var @lock = Lock.On(SyncRoot, subscription.SubscriptionInfo);
             if (_subscriptions.Remove(subscription) && _subscriptions.Count == 0)
                 OnInactiveLocked();

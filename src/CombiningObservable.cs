@@ -14,6 +14,8 @@ namespace Google.Play.Games.Observables
     internal sealed class CombiningObservable<T> : AsyncObservable<T>
     {
         private readonly List<ICombinerSubscription> _inputs = new();
+        private readonly object _inputsSyncRoot = new();
+        private int _subscriberCount;
         private readonly bool _skipEquals;
         /// <summary>
         /// The caller that made this observable; it names the observable in logs and locks.
@@ -114,16 +116,28 @@ namespace Google.Play.Games.Observables
             return this;
         }
 
-        protected override void OnActiveLocked()
+        /// <summary>
+        /// The first subscriber starts the inputs and the last one stops them, under a lock of
+        /// their own that is never taken while SyncRoot or an input's lock is held, so every path
+        /// takes an input's lock before SyncRoot.
+        /// </summary>
+        private protected override void OnSubscribing()
         {
+            using var @lock = Lock.On(_inputsSyncRoot, _callerInfo);
+            if (_subscriberCount++ > 0)
+                return;
             Log.Debug($"obs[{_callerInfo}] activating: subscribing to {_inputs.Count} inputs");
             foreach (var input in _inputs)
                 input.StartSubscription();
-            CombineLocked();
+            using (Lock.On(SyncRoot, _callerInfo))
+                CombineLocked();
         }
 
-        protected override void OnInactiveLocked()
+        private protected override void OnUnsubscribing()
         {
+            using var @lock = Lock.On(_inputsSyncRoot, _callerInfo);
+            if (--_subscriberCount > 0)
+                return;
             Log.Debug($"obs[{_callerInfo}] deactivating: unsubscribing from {_inputs.Count} inputs");
             foreach (var input in _inputs)
                 input.StopSubscription();

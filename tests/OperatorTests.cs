@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Google.Play.Games.Observables;
 using Xunit;
@@ -102,6 +103,29 @@ namespace Observables.Tests
                 break;
             }
             Assert.Equal((2, 2), (activations, deactivations));
+        }
+
+        [Fact]
+        public async Task SubscribingToAMapWhileItsInputIsCommittedDoesNotHang()
+        {
+            var input = new MutableObservable<int>(0);
+            var doubled = input.Map(value => value * 2);
+            using var done = new CancellationTokenSource();
+            var committer = Task.Run(() =>
+            {
+                for (int value = 1; !done.IsCancellationRequested; value++)
+                    input.Commit(value);
+            });
+            var subscriber = Task.Run(async () =>
+            {
+                for (int round = 0; round < 5000; round++)
+                    await foreach (var change in doubled.AllChangesAsync())
+                        break;
+            });
+
+            await subscriber.WaitAsync(TimeSpan.FromSeconds(20));
+            done.Cancel();
+            await committer.WaitAsync(TimeSpan.FromSeconds(20));
         }
     }
 }
