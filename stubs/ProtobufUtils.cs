@@ -1,10 +1,19 @@
-// Stand-in for the product's protobuf utilities (Google.Play.Games.ProtobufUtils): a typed view that
-// reads and writes the entries of an underlying MapField.
+// Stand-in for the product's protobuf utilities (Google.Play.Games.ProtobufUtils): the interface
+// map type and a typed view implementing it that reads and writes the entries of an underlying MapField.
 using Google.Protobuf.Collections;
 
 namespace Google.Play.Games.ProtobufUtils
 {
-    public sealed class TypedMapField<TKey, TValue>
+    public interface InterfaceMapField<TKey, TValue>
+    {
+        TValue this[TKey key] { get; set; }
+
+        bool ContainsKey(TKey key);
+
+        bool Remove(TKey key);
+    }
+
+    public sealed class TypedMapField<TKey, TValue> : InterfaceMapField<TKey, TValue>
     {
         private readonly MapField<TKey, TValue> _map;
 

@@ -50,12 +50,14 @@ namespace Observables.Tests
             var key = "a";
             var present = parent.SplitControl(state => state.Children[key]);
             var absent = parent.SplitControl(state => state.TypedChildren["b"], new Child { Value = 20 });
+            var viewed = parent.SplitControl(state => state.ChildrenView["c"], new Child { Value = 30 });
 
             present.Commit(new Child { Value = 11 });
             absent.Commit(new Child { Value = 21 });
+            viewed.Commit(new Child { Value = 31 });
 
             var children = parent.GetCurrentState().Children;
-            Assert.Equal((11, 21), (children["a"].Value, children["b"].Value));
+            Assert.Equal((11, 21, 31), (children["a"].Value, children["b"].Value, children["c"].Value));
         }
 
         [Fact]

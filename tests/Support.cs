@@ -29,6 +29,7 @@ namespace Observables.Tests
         public Parent Inner { get; set; }
         public MapField<string, Child> Children { get; set; } = new();
         public TypedMapField<string, Child> TypedChildren => new(Children);
+        public InterfaceMapField<string, Child> ChildrenView => TypedChildren;
 
         public Parent Clone() => new Parent
         {

@@ -250,7 +250,8 @@ namespace Google.Play.Games.Observables.FieldSplitting {
           IsSpecialName: true,
           Name: MapFieldIndexerGetMethodName,
         } && (typeOwner.GetGenericTypeDefinition() == typeof(MapField<,>) ||
-              typeOwner.GetGenericTypeDefinition() == typeof(TypedMapField<,>))
+              typeOwner.GetGenericTypeDefinition() == typeof(TypedMapField<,>) ||
+              typeOwner.GetGenericTypeDefinition() == typeof(InterfaceMapField<,>))
       );
 
       _location = Location.IndexerArgumentRoot;
