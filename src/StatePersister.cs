@@ -103,10 +103,10 @@ namespace Google.Play.Games.Observables
             Require.True(cancellationToken.CanBeCanceled, "cancellationToken must be cancelable");
 
             // The local function cannot name its own Task, so it reads it from this box when it
-            // finishes. The box is still empty if the function finishes before the call returns.
+            // finishes. If the box is still empty then, the function leaves Task.CompletedTask in it
+            // and Run removes the task once it has added it.
             Task[] persistTaskBox = new Task[1];
             var persistTask = RunObservableImpl();
-            persistTaskBox[0] = persistTask;
             // A task that has already finished is not tracked, because its finally block found no
             // task in the box to remove.
             if (!persistTask.IsCompleted)
@@ -116,6 +116,10 @@ namespace Google.Play.Games.Observables
                     CallerInfo = (callerFilePath, callerMemberName, callerLineNumber),
                     CancellationToken = cancellationToken,
                 });
+                if (Interlocked.CompareExchange(ref persistTaskBox[0], persistTask, null) != null)
+                {
+                    _persistTasks.TryRemove(persistTask, out _);
+                }
             }
 
             return;
@@ -163,7 +167,7 @@ namespace Google.Play.Games.Observables
                     // Runs on every exit, including cancellation and a failed persist, so the
                     // subscription is always released.
                     await enumerator.DisposeAsync();
-                    var finishedTask = persistTaskBox[0];
+                    var finishedTask = Interlocked.CompareExchange(ref persistTaskBox[0], Task.CompletedTask, null);
                     if (finishedTask != null)
                     {
                         _persistTasks.TryRemove(finishedTask, out _);
