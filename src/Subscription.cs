@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using Google.Hpe.Utils;
 using static Google.Hpe.Utils.Lock;
+using Google.Play.Games.Logging;
 
 namespace Google.Play.Games.Observables {
   /// <summary>
@@ -37,8 +38,8 @@ namespace Google.Play.Games.Observables {
       SyncRoot = syncRoot ?? this;
     }
 
-    private protected static readonly global::Google.Play.Games.Logging.Logger Log =
-        global::Google.Play.Games.Logging.Logger.ForTag(
+    private protected static readonly Logger Log =
+        Logger.ForTag(
           typeof(T) == typeof(TValue) ?
           $"Sub<{Namer.Name<T>()}>" :
           $"Sub<{Namer.Name<T>()},{Namer.Name<TValue>()}>");
@@ -63,10 +64,7 @@ namespace Google.Play.Games.Observables {
     /// it.
     /// </summary>
     protected Lock StartSubscriptionAndLockSelf(out StateChange<TValue>? firstChange) {
-      {
-        bool canStart = HandleBusyStateOnStart();
-        Check.True(canStart, $"sub[{SubscriptionInfo}] already started");
-      }
+      Check.True(HandleBusyStateOnStart(), $"sub[{SubscriptionInfo}] already started");
 
       using (Lock observableLock = _observable.AddSubscriptionAndLockSelf(this)) {
         if (_observable.TryGetCurrentState(out T state)) {
