@@ -152,7 +152,7 @@ namespace Google.Play.Games.Observables
             where TSplit : class, IDeepCloneable<TSplit>
             where TMutableProtoObservable : MutableProtoObservable<TSplit>
         {
-            var callerInfo = ((CallerInfo) (callerFilePath, callerMemberName, callerLineNumber));
+            CallerInfo callerInfo = (callerFilePath, callerMemberName, callerLineNumber);
             // The lock is taken on this observable's SyncRoot, and the factory receives that root
             // for the child it creates.
             using var @lock = Lock.On(SyncRoot, callerInfo);
@@ -167,7 +167,7 @@ namespace Google.Play.Games.Observables
             [CallerMemberName] string callerMemberName = null,
             [CallerLineNumber] int callerLineNumber = 0)
         {
-            var callerInfo = ((CallerInfo) (callerFilePath, callerMemberName, callerLineNumber));
+            CallerInfo callerInfo = (callerFilePath, callerMemberName, callerLineNumber);
             using var @lock = Lock.On(SyncRoot, callerInfo);
             // This does nothing on an observable that has no split manager.
             _fieldSplitManager?.ReturnControlLocked(mode, returnContext, callerInfo);
@@ -203,7 +203,7 @@ namespace Google.Play.Games.Observables
         {
             Require.NotNull(atomicMutation);
             using var mutation = protoObservable.Mutate(out var state,
-                ((callerFilePath, callerMemberName, callerLineNumber)));
+                (callerFilePath, callerMemberName, callerLineNumber));
             var shouldCommit = atomicMutation(state);
             // The using scope disposes the mutation at the end of this method, which applies or
             // drops the edit according to this flag.
