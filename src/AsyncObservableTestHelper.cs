@@ -229,8 +229,8 @@ namespace Google.Play.Games.Observables {
                     // resume together.
                     case BusyWithAwaiter:
                         // Medium-effort shortcut;
-                        if (self._workAwaiter.Value is { } awaiter2) {
-                            returnTask = awaiter2.Task;
+                        if (self._workAwaiter.Value is { } existingAwaiter) {
+                            returnTask = existingAwaiter.Task;
                             return true;
                         }
                         // The winning caller has changed the state but has not yet stored its
