@@ -26,9 +26,9 @@ namespace Google.Play.Games.Observables.FieldSplitting {
       FieldPathRoot,
       /// <summary>Nodes in field expressions visited as we build the path: Bar in field => field.Foo.Bar</summary>
       FieldPath,
-      /// <summary>Root node of an indexer argument expression: 2 in field => field.IntMakingMap[2 + N]</summary>
+      /// <summary>Root node of an indexer argument expression: 2 in field => field.IntKeyedMap[2 + N]</summary>
       IndexerArgumentRoot,
-      /// <summary>Intermediate nodes in indexer argument: N in field => field.IntMakingMap[2 + N]</summary>
+      /// <summary>Intermediate nodes in indexer argument: N in field => field.IntKeyedMap[2 + N]</summary>
       IndexerArgument
     }
 
